@@ -26,8 +26,6 @@ namespace remotetest
     {
       TcpChannel channel = new TcpChannel(port);
       ChannelServices.RegisterChannel(channel, false);
-      RemotingConfiguration.RegisterWellKnownServiceType(typeof(IEcho), 
-        "EchoServer", WellKnownObjectMode.Singleton);
       System.Console.WriteLine("Created server at: tcp://localhost:{0}/EchoServer"
         , port);
       Name = "EchoServer_" + port;

@@ -1,0 +1,45 @@
+using System;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using remotelib;
+using remotetest;
+using Xunit;
+
+namespace tests
+{
+    /// <summary>
+    /// The two jobs, through the built remotetest.exe and client.exe run as a user runs them.
+    /// </summary>
+    public class ProgramTests
+    {
+        static ProgramTests()
+        {
+            // A process registers the "tcp" channel once only.
+            ChannelServices.RegisterChannel(new TcpChannel(), false);
+        }
+
+        private static RunningProgram StartServer(int port)
+        {
+            RunningProgram server = new RunningProgram(typeof(EchoServer), port);
+            server.ReadUntil(string.Format("Created server at: tcp://localhost:{0}/EchoServer", port));
+            return server;
+        }
+
+        [Fact]
+        public void ServerEchoesEachMessageAndThrowsOnEverySeventhCall()
+        {
+            int port = RunningProgram.FreePort();
+            using (RunningProgram server = StartServer(port))
+            {
+                IEcho echo = (IEcho)Activator.GetObject(typeof(IEcho),
+                    string.Format("tcp://127.0.0.1:{0}/EchoServer", port));
+                for (int i = 1; i <= 6; i++)
+                    Assert.Equal("message " + i, echo.Echo("message " + i));
+                ApplicationException e = Assert.Throws<ApplicationException>(() => echo.Echo("message 7"));
+                Assert.Equal("Testing app exceptions", e.Message);
+                server.ReadUntil(string.Format("EchoServer_{0} returning message 6", port));
+                server.ReadUntil("Throwing AppException");
+            }
+        }
+    }
+}
