@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using client;
 using remotelib;
 using remotetest;
 using Xunit;
@@ -39,6 +42,24 @@ namespace tests
                 Assert.Equal("Testing app exceptions", e.Message);
                 server.ReadUntil(string.Format("EchoServer_{0} returning message 6", port));
                 server.ReadUntil("Throwing AppException");
+            }
+        }
+
+        [Fact]
+        public void ClientFailsOverFromADeadServerOnceAndStaysOnTheLiveOne()
+        {
+            int dead = RunningProgram.FreePort(), live = RunningProgram.FreePort();
+            using (StartServer(live))
+            using (RunningProgram program = new RunningProgram(typeof(ExceptionWrapper), dead, live))
+            {
+                program.ReadUntil(string.Format("Will connect to: tcp://127.0.0.1:{0}/EchoServer", dead));
+                program.Send("");
+                program.Send("hello");
+                program.Send("world");
+                List<string> read = program.ReadUntil("Proxy Got: hello");
+                read.AddRange(program.ReadUntil("Proxy Got: world"));
+                Assert.Equal(new[] { string.Format("Failing over to: tcp://127.0.0.1:{0}/EchoServer", live) },
+                    read.Where(l => l.Contains("Failing over to: ")).Select(l => l.Substring(l.IndexOf("Failing over to: "))));
             }
         }
     }

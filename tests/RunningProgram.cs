@@ -31,7 +31,6 @@ namespace tests
         public void Send(string line)
         {
             _process.StandardInput.WriteLine(line);
-            _process.StandardInput.Flush();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels.Tcp;
 using LinFu.DynamicProxy;
 using remotelib;
@@ -34,6 +35,8 @@ namespace client
             // tried once per call.
             defaultHandler.Retries = _urls.Count - 1;
             defaultHandler.ExceptionTypes.Add(typeof(SocketException));
+            // Mono's TCP channel reports a refused connection as a RemotingException.
+            defaultHandler.ExceptionTypes.Add(typeof(RemotingException));
             // The handler swaps the wrapper's target to the next URL before each retry.
             defaultHandler.OnHandledException += new OnHandledExceptionDelegate(handler_OnHandledException);
             wrapper.AddHandler(defaultHandler);
