@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using client;
@@ -58,8 +57,8 @@ namespace tests
                 program.Send("world");
                 List<string> read = program.ReadUntil("Proxy Got: hello");
                 read.AddRange(program.ReadUntil("Proxy Got: world"));
-                Assert.Equal(new[] { string.Format("Failing over to: tcp://127.0.0.1:{0}/EchoServer", live) },
-                    read.Where(l => l.Contains("Failing over to: ")).Select(l => l.Substring(l.IndexOf("Failing over to: "))));
+                string failover = Assert.Single(read, l => l.Contains("Failing over to: "));
+                Assert.EndsWith(string.Format("Failing over to: tcp://127.0.0.1:{0}/EchoServer", live), failover);
             }
         }
     }
