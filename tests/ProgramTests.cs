@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization;
 using client;
 using remotelib;
 using remotetest;
@@ -41,6 +44,29 @@ namespace tests
                 Assert.Equal("Testing app exceptions", e.Message);
                 server.ReadUntil(string.Format("EchoServer_{0} returning message 6", port));
                 server.ReadUntil("Throwing AppException");
+            }
+        }
+
+        [Fact]
+        public void ServerCountsConcurrentCallsWithoutLosingAny()
+        {
+            // Echo's count alone, in this process: the constructor's channel and port are left out,
+            // and so is the console, so that the calls overlap often enough to lose an unsafe count.
+            EchoServer es = (EchoServer)FormatterServices.GetUninitializedObject(typeof(EchoServer));
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Null);
+            try
+            {
+                int thrown = Enumerable.Range(0, 700000).AsParallel().WithDegreeOfParallelism(4).Count(i =>
+                {
+                    try { es.Echo("m"); return false; }
+                    catch (ApplicationException) { return true; }
+                });
+                Assert.Equal(100000, thrown);
+            }
+            finally
+            {
+                Console.SetOut(console);
             }
         }
 

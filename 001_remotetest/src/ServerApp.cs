@@ -45,7 +45,7 @@ namespace remotetest
     public string Echo(string echo)
     {
       System.Console.WriteLine("Echo( {0} ) invoked", echo);
-      if ((invokes = invokes + 1) % 7 == 0) // throw an application exception
+      if (System.Threading.Interlocked.Increment(ref invokes) % 7 == 0) // throw an application exception
       {
         // some exceptions are valid output from the server ApplicationExceptions
         // are one of these. The echo Client should pass these through like any
