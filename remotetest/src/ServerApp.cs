@@ -10,7 +10,7 @@ namespace remotetest
   {
     static void Main(string[] args)
     {
-      EchoServer es = new EchoServer(int.Parse(args[0]));
+      new EchoServer(int.Parse(args[0]));
       Console.ReadLine();
     }
   }
